@@ -84,6 +84,7 @@ namespace Quatetra.PrtSc {
     /// Layout numbers are written for 96 DPI. At 144 DPI, Px(30) = 45.
     /// </summary>
     private int Px(int value) { return (int)Math.Round(value * DeviceDpi / 96.0); }
+    private new int DeviceDpi { get { using (Graphics graphics = CreateGraphics()) return (int)graphics.DpiX; } }
 
     private Button PaletteButton(Panel bar, string title, string glyph, bool vertical, Action click, bool primary = false) {
       var button = new Button {
