@@ -1,6 +1,10 @@
 using System;
+using System.Configuration;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.Net;
+using System.Text;
 using System.Windows.Forms;
 
 namespace Quatetra.PrtSc
@@ -10,6 +14,7 @@ namespace Quatetra.PrtSc
         readonly Canvas canvas = new Canvas();
         readonly ToolStrip tools = new ToolStrip();
         readonly ToolStripStatusLabel status = new ToolStripStatusLabel();
+        internal string ShareUrl = ConfigurationManager.AppSettings["ShareUrl"];
 
         internal MainForm()
         {
@@ -41,7 +46,7 @@ namespace Quatetra.PrtSc
             if (keyData == (Keys.Control | Keys.Z)) { canvas.Undo(); return true; }
             if (keyData == (Keys.Control | Keys.Shift | Keys.D2))
             {
-                Bitmap shot = RegionSelector.SelectRegion(out CaptureAction action);
+                Bitmap shot = RegionSelector.SelectRegion(out CaptureAction action, !string.IsNullOrEmpty(ShareUrl));
                 if (shot != null) Take(shot, action);
                 return true;
             }
@@ -56,6 +61,19 @@ namespace Quatetra.PrtSc
                 {
                     Clipboard.SetImage(shot);
                     status.Text = "Снимок скопирован в буфер обмена";
+                    return;
+                }
+                if (action == CaptureAction.Share)
+                {
+                    using (var png = new MemoryStream())
+                    using (var web = new WebClient())
+                    {
+                        shot.Save(png, ImageFormat.Png);
+                        web.Headers[HttpRequestHeader.ContentType] = "image/png";
+                        string link = Encoding.UTF8.GetString(web.UploadData(ShareUrl, png.ToArray())).Trim();
+                        Clipboard.SetText(link);
+                        status.Text = "Ссылка скопирована: " + link;
+                    }
                     return;
                 }
                 string folder = Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures)).FullName;
