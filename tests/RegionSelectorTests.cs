@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
@@ -37,9 +38,14 @@ namespace Quatetra.PrtSc.Tests
             Invoke(selector, "ProcessCmdKey", message, keys);
         }
 
+        static Button PaletteButton(RegionSelector selector, string title)
+        {
+            return selector.Controls.OfType<Panel>().SelectMany(bar => bar.Controls.OfType<Button>()).Single(button => button.AccessibleName == title);
+        }
+
         static void Click(RegionSelector selector, string title)
         {
-            selector.Controls.OfType<Panel>().SelectMany(bar => bar.Controls.OfType<Button>()).Single(button => button.AccessibleName == title).PerformClick();
+            PaletteButton(selector, title).PerformClick();
         }
 
         static T Field<T>(RegionSelector selector, string name)
@@ -112,7 +118,7 @@ namespace Quatetra.PrtSc.Tests
                 Click(selector, "Закрасить");
                 Drag(selector, 160, 60, 240, 140);
                 Key(selector, Keys.Control | Keys.Z);
-                Assert.Equal(Tool.Box, Assert.Single(Field<System.Collections.Generic.List<Mark>>(selector, "marks")).Tool);
+                Assert.Equal(Tool.Box, Assert.Single(Field<List<Mark>>(selector, "marks")).Tool);
             }
         }
 
@@ -124,7 +130,7 @@ namespace Quatetra.PrtSc.Tests
                 Drag(selector, 150, 50, 250, 150);
                 Click(selector, "Поделиться ссылкой");
                 Assert.Equal(DialogResult.None, selector.DialogResult);
-                Assert.False(selector.Controls.OfType<Panel>().SelectMany(bar => bar.Controls.OfType<Button>()).Single(button => button.AccessibleName == "Поделиться ссылкой").Enabled);
+                Assert.False(PaletteButton(selector, "Поделиться ссылкой").Enabled);
             }
         }
     }
