@@ -141,7 +141,7 @@ namespace Quatetra.PrtSc {
       weightButton.ContextMenuStrip = weights;
       weightButton.Paint += delegate(object s, PaintEventArgs e) {
         int cx = weightButton.Width / 2, cy = weightButton.Height / 2; Color off = weightButton.Enabled ? Color.White : SystemColors.GrayText;
-        for (int i = -1; i <= 1; i++) { int thickness = Math.Max(1, Px((i + 2))); using (var line = new SolidBrush((int)weight == i + 1 && weightButton.Enabled ? lime : off)) e.Graphics.FillRectangle(line, cx - Px(8), cy + i * Px(6) - thickness / 2, Px(16), thickness); }
+        for (int i = -1; i <= 1; i++) { int thickness = Math.Max(1, Px(i + 2)); using (var line = new SolidBrush((int)weight == i + 1 && weightButton.Enabled ? lime : off)) e.Graphics.FillRectangle(line, cx - Px(8), cy + i * Px(6) - thickness / 2, Px(16), thickness); }
       };
       foreach (var entry in new[] { Tuple.Create(StrokeWeight.Thin, "Тонкая"), Tuple.Create(StrokeWeight.Regular, "Средняя"), Tuple.Create(StrokeWeight.Thick, "Толстая") }) {
         var item = new ToolStripMenuItem(entry.Item2) { Tag = entry.Item1 };
