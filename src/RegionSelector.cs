@@ -181,10 +181,10 @@ namespace Quatetra.PrtSc {
       int below = selection.Bottom + gap, above = selection.Top - gap - actions.Height;
       bool flipTools = right + tools.Width > usable.Right && left >= usable.Left;
       bool flipActions = below + actions.Height > usable.Bottom && above >= usable.Top;
-      int topBottomX = selection.Right - actions.Width;
-      var topBottom = new Point(topBottomX, flipActions ? above : below);
-      var bottomTop = new Point(topBottomX, flipActions ? below : above);
-      var bestActions = new Rectangle(Fit(topBottomX, usable.Left, usable.Right - actions.Width), usable.Bottom - actions.Height, actions.Width, actions.Height);
+      int rightAlignedX = selection.Right - actions.Width;
+      var preferredSide = new Point(rightAlignedX, flipActions ? above : below);
+      var otherSide = new Point(rightAlignedX, flipActions ? below : above);
+      var bestActions = new Rectangle(Fit(rightAlignedX, usable.Left, usable.Right - actions.Width), usable.Bottom - actions.Height, actions.Width, actions.Height);
       var bestTools = new Rectangle(usable.Right - tools.Width, usable.Top, tools.Width, tools.Height);
       // The count is a long because two pixel areas on a large virtual screen can pass the int
       // range.
@@ -206,7 +206,7 @@ namespace Quatetra.PrtSc {
       // Action-bar spots are tried in this order: outside the selection's bottom-right corner,
       // then the other side, then beside it right or left, then the fallback at the bottom of the
       // usable area. The first zero-cover pair wins.
-      foreach (var point in new[] { topBottom, bottomTop,
+      foreach (var point in new[] { preferredSide, otherSide,
         new Point(right, selection.Bottom - actions.Height), new Point(selection.Left - gap - actions.Width, selection.Bottom - actions.Height),
         bestActions.Location }) {
         // Every candidate is clamped into the usable area, so a bar may still overlap the
